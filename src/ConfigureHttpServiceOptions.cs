@@ -4,7 +4,7 @@ using Microsoft.Extensions.Options;
 namespace Privivan.Common
 {
     /// <summary>
-    /// Registered nowhere in the shown code; Configure only rejects a null options object and sets
+    /// Registered by AddHttpService(options); Configure only rejects a null options object and sets
     /// nothing.
     /// </summary>
     internal class ConfigureHttpServiceOptions : IConfigureOptions<HttpServiceOptions>

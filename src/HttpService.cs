@@ -460,7 +460,7 @@ namespace Privivan.Common
                 // An empty or non-JSON body on another success status throws a JsonException, not
                 // a failed ResponseMessage.
                 result.Content = await JsonSerializer.DeserializeAsync<TOut>(
-                        await response.Content.ReadAsStreamAsync().ConfigureAwait(false), null)
+                        await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     .ConfigureAwait(false);
             }
 

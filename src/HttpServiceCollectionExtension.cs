@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
@@ -10,6 +11,7 @@ namespace Privivan.Common
         {
             // One instance for the whole container, so headers set through the fluent methods leak
             // to every consumer.
+            services.AddSingleton<HttpClient>();
             services.AddSingleton<IHttpService, HttpService>();
             return services;
         }
@@ -22,7 +24,9 @@ namespace Privivan.Common
             // Exposes the configured options as a plain singleton so the HttpService constructor
             // taking options can be resolved.
             services.AddSingleton(s => s.GetRequiredService<IOptions<HttpServiceOptions>>().Value);
+            services.AddSingleton<HttpClient>();
             services.AddSingleton<IHttpService, HttpService>();
+            services.ConfigureOptions<ConfigureHttpServiceOptions>();
             // The configure delegate runs once, when IOptions value is first built.
             services.Configure(options);
             return services;
