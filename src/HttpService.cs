@@ -340,8 +340,7 @@ namespace Privivan.Common
             var json = JsonSerializer.Serialize(payload, options);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
             using var response = await _http.PutAsync(GetEndpointUri(endpoint), content).ConfigureAwait(false);
-            // The options serialize the request only; the response is read with default options.
-            return await ProcessResponse<T>(response, null).ConfigureAwait(false);
+            return await ProcessResponse<T>(response, options).ConfigureAwait(false);
         }
 
         public async Task<ResponseMessage> PutJsonAsync(string endpoint, object payload,
@@ -396,8 +395,7 @@ namespace Privivan.Common
                 Method = HttpMethod.Delete, RequestUri = GetEndpointUri(endpoint), Content = content
             };
             using var response = await _http.SendAsync(request).ConfigureAwait(false);
-            // The response is read with default options, not the ones used for the request.
-            return await ProcessResponse<T>(response, null).ConfigureAwait(false);
+            return await ProcessResponse<T>(response, options).ConfigureAwait(false);
         }
 
         private static void ThrowUriException(string endpoint)

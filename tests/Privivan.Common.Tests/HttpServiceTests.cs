@@ -48,6 +48,13 @@ namespace Privivan.Common.Tests
             return new MemoryStream(Encoding.UTF8.GetBytes(text));
         }
 
+        private class Echo
+        {
+            public string Method { get; set; }
+        }
+
+        private static readonly JsonSerializerOptions CaseInsensitive = new() {PropertyNameCaseInsensitive = true};
+
         [Fact]
         public async Task AddHttpService_RegistersOneServiceAndAppliesTheOptionsToEveryRequest()
         {
@@ -177,6 +184,8 @@ namespace Privivan.Common.Tests
 
             Assert.Equal("PUT", Text(echo, "method"));
             Assert.Equal("{\"Id\":2}", Text(echo, "body"));
+            Assert.Equal("PUT",
+                (await http.PutJsonAsync<Echo>("orders/2", new {Id = 2}, CaseInsensitive)).Content.Method);
             Assert.True((await http.PutJsonAsync("orders/2", new {Id = 2})).IsSuccess);
         }
 
@@ -190,6 +199,8 @@ namespace Privivan.Common.Tests
             Assert.Equal("DELETE", Text(echo, "method"));
             Assert.StartsWith("application/json", Text(echo, "contentType"));
             Assert.Equal("{\"Id\":2}", Text(echo, "body"));
+            Assert.Equal("DELETE",
+                (await http.DeleteAsync<Echo>("orders/2", new {Id = 2}, CaseInsensitive)).Content.Method);
             Assert.True((await http.DeleteAsync("orders/2")).IsSuccess);
             Assert.True((await http.DeleteAsync("orders/2", new {Id = 2})).IsSuccess);
         }
