@@ -416,12 +416,12 @@ namespace Privivan.Common
             return result;
         }
 
-        private Uri GetEndpointUri(string endPoint)
+        private Uri GetEndpointUri(string endpoint)
         {
             // Without a base address the endpoint must be absolute; with one it is treated as
             // relative, so an absolute endpoint then throws here.
-            var uryKind = _http.BaseAddress == null ? UriKind.Absolute : UriKind.Relative;
-            return new Uri(endPoint.Trim('/'), uryKind);
+            var uriKind = _http.BaseAddress == null ? UriKind.Absolute : UriKind.Relative;
+            return new Uri(endpoint.Trim('/'), uriKind);
         }
 
 
