@@ -411,9 +411,8 @@ namespace Privivan.Common
         {
             if (endpoint == null) throw new ArgumentNullException(nameof(endpoint));
             var uri = _http.BaseAddress == null ? endpoint : $"{_http.BaseAddress}{endpoint.Trim('/')}";
-            var result = Uri.TryCreate(uri, UriKind.Absolute, out var uriResult) &&
-                         (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-            return result;
+            return Uri.TryCreate(uri, UriKind.Absolute, out var uriResult) &&
+                   (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
         }
 
         private Uri GetEndpointUri(string endpoint)
