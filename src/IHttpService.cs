@@ -83,7 +83,7 @@ namespace Privivan.Common
         Task<ResponseMessage> PostApplicationBinaryAsync(string endpoint, string fileName, byte[] payload);
 
         /// <summary>
-        /// Options affect only serializing the payload; the response uses default JSON settings.
+        /// Options affect serializing the payload and reading the response body.
         /// </summary>
         Task<ResponseMessage<T>> PutJsonAsync<T>(string endpoint, object payload, JsonSerializerOptions options = null);
         
@@ -94,7 +94,7 @@ namespace Privivan.Common
         Task<ResponseMessage> DeleteAsync(string endpoint);
         Task<ResponseMessage> DeleteAsync(string endpoint, object payload, JsonSerializerOptions options = null);
         /// <summary>
-        /// Sends a JSON body with DELETE and reads the response as T with default options; a 204
+        /// Sends a JSON body with DELETE and reads the response as T with the same options; a 204
         /// leaves Content at its default value.
         /// </summary>
         Task<ResponseMessage<T>> DeleteAsync<T>(string endpoint, object payload, JsonSerializerOptions options = null);
